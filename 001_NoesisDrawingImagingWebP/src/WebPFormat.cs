@@ -73,6 +73,14 @@ namespace Noesis.Drawing.Imaging.WebP
             return WebPFormat.Load(memoryStream.ToArray());
         }
 
+        public static Bitmap LoadFromFile(string iFilename)
+        {
+            using (Stream s = new FileStream(iFilename, FileMode.Open, FileAccess.Read))
+            {
+                return WebPFormat.LoadFromStream(s);
+            }
+        }
+
         public static byte[] Save(Bitmap iImage)
         {
             IntPtr image;
