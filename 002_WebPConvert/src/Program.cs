@@ -126,19 +126,19 @@ namespace WebPConvert
             try
             {
                 String fileType = GetArg(args, sFormatOption) ?? "webp";
-                String outputDir = GetArg(args, sOutputDirOption) ?? @".\";
+                String outputDir = GetArg(args, sOutputDirOption) ?? "." + Path.DirectorySeparatorChar;
                 String qualityStr = GetArg(args, sQualityOption) ?? "80";
 
                 String[] sourceFiles = GetFileArgs(args);
 
                 List<String> fileList = new List<String>();
 
-                // The directory is normalised to end in a backslash, because the output path is
-                // built by plain concatenation. For example, "out/x" becomes "out\x\".
-                outputDir = outputDir.Replace('/', '\\');
-                if (!outputDir.EndsWith(@"\"))
+                // The directory is normalised to end in the platform's separator, because the output
+                // path is built by plain concatenation. For example, on Windows "out/x" becomes "out\x\".
+                outputDir = outputDir.Replace('/', Path.DirectorySeparatorChar);
+                if (!outputDir.EndsWith(Path.DirectorySeparatorChar.ToString()))
                 {
-                    outputDir += @"\";
+                    outputDir += Path.DirectorySeparatorChar;
                 }
 
                 fileType = fileType.ToLower();
@@ -168,9 +168,9 @@ namespace WebPConvert
 
                 foreach (String filePattern in sourceFiles)
                 {
-                    // A pattern with no backslash is searched in the current directory. Wildcards
-                    // are allowed only in the file name part.
-                    String path = filePattern.IndexOf(@"\") >= 0 ? Path.GetDirectoryName(filePattern) : @".\";
+                    // A pattern with no directory separator is searched in the current directory.
+                    // Wildcards are allowed only in the file name part.
+                    String path = filePattern.IndexOf(Path.DirectorySeparatorChar) >= 0 ? Path.GetDirectoryName(filePattern) : "." + Path.DirectorySeparatorChar;
                     String filename = Path.GetFileName(filePattern);
                     String[] list = Directory.GetFiles(path, filename);
 
