@@ -102,6 +102,25 @@ namespace WebPConvert.Tests
         }
 
         [Fact]
+        public void QualityReachesTheEncoder()
+        {
+            String source = WriteNoisyPng("noisy.png", 64, 64);
+            String low = MakeDir("low");
+            String high = MakeDir("high");
+
+            Run("-quality", "5", "-output_dir", low, source);
+            Run("-quality", "100", "-output_dir", high, source);
+
+            using (Bitmap lowImage = WebPFormat.LoadFromFile(Path.Combine(low, "noisy.webp")))
+            using (Bitmap highImage = WebPFormat.LoadFromFile(Path.Combine(high, "noisy.webp")))
+            {
+                Assert.Equal(new Size(64, 64), lowImage.Size);
+                Assert.Equal(new Size(64, 64), highImage.Size);
+            }
+            Assert.True(new FileInfo(Path.Combine(low, "noisy.webp")).Length < new FileInfo(Path.Combine(high, "noisy.webp")).Length);
+        }
+
+        [Fact]
         public void ChecksAndMessages()
         {
             String source = WriteNoisyPng("a.png", 4, 4);

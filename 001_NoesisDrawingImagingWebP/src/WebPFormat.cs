@@ -81,7 +81,7 @@ namespace Noesis.Drawing.Imaging.WebP
             }
         }
 
-        public static byte[] Save(Bitmap iImage)
+        public static byte[] Save(Bitmap iImage, int iQuality = 20)
         {
             IntPtr image;
             int size;
@@ -94,8 +94,7 @@ namespace Noesis.Drawing.Imaging.WebP
             int result;
             try
             {
-                // Quality is fixed at 20 for every save.
-                result = NoesisWebP.Save(out image, out size, data.Scan0, iImage.Width, iImage.Height, 20);
+                result = NoesisWebP.Save(out image, out size, data.Scan0, iImage.Width, iImage.Height, iQuality);
             }
             finally
             {
@@ -114,18 +113,18 @@ namespace Noesis.Drawing.Imaging.WebP
             return array;
         }
 
-        public static void SaveToStream(Stream iStream, Bitmap iImage)
+        public static void SaveToStream(Stream iStream, Bitmap iImage, int iQuality = 20)
         {
-            byte[] array = WebPFormat.Save(iImage);
+            byte[] array = WebPFormat.Save(iImage, iQuality);
             iStream.Write(array, 0, array.Length);
         }
 
-        public static void SaveToFile(string iFilename, Bitmap iImage)
+        public static void SaveToFile(string iFilename, Bitmap iImage, int iQuality = 20)
         {
             // FileMode.Create truncates any existing file.
             using (Stream s = new FileStream(iFilename, FileMode.Create, FileAccess.Write))
             {
-                WebPFormat.SaveToStream(s, iImage);
+                WebPFormat.SaveToStream(s, iImage, iQuality);
                 s.Close();
             }
         }

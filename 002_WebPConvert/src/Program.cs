@@ -89,7 +89,7 @@ namespace WebPConvert
                         }
                         else
                         {
-                            WebPFormat.SaveToFile(iDestinationFilename, bitmap);
+                            WebPFormat.SaveToFile(iDestinationFilename, bitmap, iQuality);
                         }
                     }
 
@@ -106,7 +106,7 @@ namespace WebPConvert
                             }
                             else
                             {
-                                WebPFormat.SaveToFile(iDestinationFilename, bitmap);
+                                WebPFormat.SaveToFile(iDestinationFilename, bitmap, iQuality);
                             }
                         }
                     }
