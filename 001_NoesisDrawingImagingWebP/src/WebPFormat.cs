@@ -15,6 +15,7 @@ namespace Noesis.Drawing.Imaging.WebP
             GCHandle image_handle = GCHandle.Alloc(iFileImage, GCHandleType.Pinned);
             BitmapData bits_data = null;
             Bitmap bits = null;
+            Boolean loaded = false;
             try
             {
                 int width, height;
@@ -36,15 +37,21 @@ namespace Noesis.Drawing.Imaging.WebP
                     throw new Exception("Invalid WebP image.");
                 }
 
+                loaded = true;
                 return bits;
             }
             finally
             {
-                // On failure the bitmap is only unlocked, not disposed; a null or zero-length
+                // The bitmap is unlocked on every path and disposed on failure; a null or zero-length
                 // array fails at Alloc or length use before the try.
                 if (bits != null && bits_data != null)
                 {
                     bits.UnlockBits(bits_data);
+                }
+
+                if (bits != null && !loaded)
+                {
+                    bits.Dispose();
                 }
 
                 image_handle.Free();

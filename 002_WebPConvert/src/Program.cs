@@ -77,9 +77,9 @@ namespace WebPConvert
            
             try
             {
-                // This comparison is case-sensitive. Only a lowercase ".webp" extension takes the
-                // WebP loader; every other file goes through Image.FromFile.
-                if (Path.GetExtension(iSourceFilename) == ".webp")
+                // The extension is compared in any case. A ".webp" extension takes the WebP
+                // loader; every other file goes through Image.FromFile.
+                if (Path.GetExtension(iSourceFilename).ToLower() == ".webp")
                 {
                     using (var bitmap = WebPFormat.LoadFromFile(iSourceFilename))
                     {
@@ -170,7 +170,7 @@ namespace WebPConvert
                 {
                     // A pattern with no directory separator is searched in the current directory.
                     // Wildcards are allowed only in the file name part.
-                    String path = filePattern.IndexOf(Path.DirectorySeparatorChar) >= 0 ? Path.GetDirectoryName(filePattern) : "." + Path.DirectorySeparatorChar;
+                    String path = filePattern.IndexOfAny(new Char[] { Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar }) >= 0 ? Path.GetDirectoryName(filePattern) : "." + Path.DirectorySeparatorChar;
                     String filename = Path.GetFileName(filePattern);
                     String[] list = Directory.GetFiles(path, filename);
 
@@ -187,7 +187,7 @@ namespace WebPConvert
                         String file = fileList[a];
                         // Only the file name is kept, and its extension is replaced. For example,
                         // "img\a.png" with format webp becomes "a.webp" inside outputDir.
-                        String newFile = file.IndexOf('.') >= 0 ? Path.GetFileNameWithoutExtension(file) + "." + fileType : file + "." + fileType;
+                        String newFile = file.IndexOf('.') >= 0 ? Path.GetFileNameWithoutExtension(file) + "." + fileType : Path.GetFileName(file) + "." + fileType;
                         if (Convert(outputDir + newFile, format, quality, file))
                         {
                             Console.WriteLine("Converted " + file + " to " + outputDir + newFile);
