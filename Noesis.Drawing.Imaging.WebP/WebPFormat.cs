@@ -63,18 +63,18 @@ namespace Noesis.Drawing.Imaging.WebP
             // The whole stream is buffered because the decoder needs one contiguous pinned byte
             // array; reading stops at the first non-positive count.
             MemoryStream memoryStream = new MemoryStream();
-            byte[] array = new byte[65536];
+            byte[] buffer = new byte[65536];
 
             while (true)
             {
-                int requested = iStream.Read(array, 0, array.Length);
+                int read = iStream.Read(buffer, 0, buffer.Length);
 
-                if (requested <= 0)
+                if (read <= 0)
                 {
                     break;
                 }
 
-                memoryStream.Write(array, 0, requested);
+                memoryStream.Write(buffer, 0, read);
             }
 
             return WebPFormat.Load(memoryStream.ToArray());
