@@ -187,7 +187,7 @@ namespace WebPConvert
                         String file = fileList[a];
                         // Only the file name is kept, and its extension is replaced. For example,
                         // "img\a.png" with format webp becomes "a.webp" inside outputDir.
-                        String newFile = file.IndexOf('.') >= 0 ? Path.GetFileNameWithoutExtension(file) + "." + fileType : Path.GetFileName(file) + "." + fileType;
+                        String newFile = Path.GetFileNameWithoutExtension(file) + "." + fileType;
                         if (Convert(outputDir + newFile, format, quality, file))
                         {
                             Console.WriteLine("Converted " + file + " to " + outputDir + newFile);
